@@ -52,9 +52,9 @@ namespace CryptoManager
 
 		private IContainer components = null;
 
-		private OutputMode _outputMode = OutputMode.Compress;
+		private OutputMode _outputMode = OutputMode.CryptName;
 
-		private SecureEraseMode _eraseMode = SecureEraseMode.Simple;
+		private SecureEraseMode _eraseMode = SecureEraseMode.None;
 
 		private SecureDataMode _dataMode = SecureDataMode.Password;
 
@@ -453,7 +453,7 @@ namespace CryptoManager
 						return new PasswordCryptobject(pwd, AskFunc);
 					}
 
-				case SecureDataMode.Certificate:
+				case SecureDataMode.CertStore:
 					var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 
 					store.Open(OpenFlags.ReadOnly);
@@ -475,7 +475,7 @@ namespace CryptoManager
 
 					return new X509Cryptobject(chosen[0], AskFunc);
 
-				case SecureDataMode.PFX:
+				case SecureDataMode.CertFile:
 					using (var ofdPfx = new OpenFileDialog())
 					{
 						if (ofdPfx.ShowDialog() != DialogResult.OK)
@@ -483,9 +483,7 @@ namespace CryptoManager
 
 						try
 						{
-							var cert = new X509Certificate2();
-
-							cert.Import(ofdPfx.FileName);
+							var cert = new X509Certificate2(ofdPfx.FileName);
 
 							return new X509Cryptobject(cert, AskFunc);
 						}
@@ -677,7 +675,7 @@ namespace CryptoManager
 		{
 			SaveFileDialog sfd = null;
 
-			if (this._outputMode == OutputMode.File)
+			if (this._outputMode == OutputMode.Compressed)
 			{
 				sfd = new SaveFileDialog();
 				sfd.Filter = "*" + FILE_EXT + "|*" + FILE_EXT;
@@ -752,23 +750,23 @@ namespace CryptoManager
 			switch (this.cbModeDelete.SelectedIndex)
 			{
 				case 0:
-					this._eraseMode = SecureEraseMode.SinglePass;
+					this._eraseMode = SecureEraseMode.Rand;
 					break;
 
 				case 1:
-					this._eraseMode = SecureEraseMode.Simple;
+					this._eraseMode = SecureEraseMode.None;
 					break;
 
 				case 2:
-					this._eraseMode = SecureEraseMode.RandomPass;
+					this._eraseMode = SecureEraseMode.RandRand;
 					break;
 
 				case 3:
-					this._eraseMode = SecureEraseMode.Secure;
+					this._eraseMode = SecureEraseMode.RandZeroOneRand;
 					break;
 
 				case 4:
-					this._eraseMode = SecureEraseMode.Gutmann;
+					this._eraseMode = SecureEraseMode.Rand7;
 					break;
 			}
 		}
@@ -778,15 +776,15 @@ namespace CryptoManager
 			switch (this.cbOutputMode.SelectedIndex)
 			{
 				case 0:
-					this._outputMode = OutputMode.DontCompress;
+					this._outputMode = OutputMode.Normal;
 					break;
 
 				case 1:
-					this._outputMode = OutputMode.Compress;
+					this._outputMode = OutputMode.CryptName;
 					break;
 
 				case 2:
-					this._outputMode = OutputMode.File;
+					this._outputMode = OutputMode.Compressed;
 					break;
 			}
 		}
@@ -800,11 +798,11 @@ namespace CryptoManager
 					break;
 
 				case 1:
-					this._dataMode = SecureDataMode.Certificate;
+					this._dataMode = SecureDataMode.CertStore;
 					break;
 
 				case 2:
-					this._dataMode = SecureDataMode.PFX;
+					this._dataMode = SecureDataMode.CertFile;
 					break;
 			}
 		}

@@ -52,7 +52,7 @@ namespace CryptoManager
                         break;
                     case "-decrypt":
                     case "-d":
-                        if (wd.Method != CryptoAction.None)
+                        if (wd.Method != CryptoAction.Undefined)
                         {
                             if (!quiet) Console.WriteLine(Extension.GetResString("helpstr"));
                             return;
@@ -61,7 +61,7 @@ namespace CryptoManager
                         break;
                     case "-encrypt":
                     case "-e":
-                        if (wd.Method != CryptoAction.None)
+                        if (wd.Method != CryptoAction.Undefined)
                         {
                             if (!quiet) Console.WriteLine(Extension.GetResString("helpstr"));
                             return;
@@ -69,7 +69,7 @@ namespace CryptoManager
                         wd.Method = CryptoAction.Encrypt;
                         break;
                     case "-mode":
-                        if (wd.EraseMode != SecureEraseMode.None)
+                        if (wd.EraseMode != SecureEraseMode.Undefined)
                         {
                             if (!quiet) Console.WriteLine(Extension.GetResString("helpstr"));
                             return;
@@ -82,19 +82,19 @@ namespace CryptoManager
                         switch (args[i])
                         {
                             case "none":
-                                wd.EraseMode = SecureEraseMode.ToZero;
+                                wd.EraseMode = SecureEraseMode.None;
                                 break;
                             case "rand":
-                                wd.EraseMode = SecureEraseMode.ToRandom;
+                                wd.EraseMode = SecureEraseMode.Rand;
                                 break;
                             case "rand2":
-                                wd.EraseMode = SecureEraseMode.ToRandom2;
+                                wd.EraseMode = SecureEraseMode.RandRand;
                                 break;
                             case "rand7":
-                                wd.EraseMode = SecureEraseMode.ToRandom7;
+                                wd.EraseMode = SecureEraseMode.Rand7;
                                 break;
                             case "r01r":
-                                wd.EraseMode = SecureEraseMode.ToZeroRandomZeroRandom;
+                                wd.EraseMode = SecureEraseMode.RandZeroOneRand;
                                 break;
                             default:
                                 if (!quiet)
@@ -106,7 +106,7 @@ namespace CryptoManager
                         }
                         break;
                     case "-out":
-                        if (wd.Output != OutputMode.None)
+                        if (wd.Output != OutputMode.Undefined)
                         {
                             if (!quiet) Console.WriteLine(Extension.GetResString("helpstr"));
                             return;
@@ -122,10 +122,10 @@ namespace CryptoManager
                                 wd.Output = OutputMode.Normal;
                                 break;
                             case "rename":
-                                wd.Output = OutputMode.Rename;
+                                wd.Output = OutputMode.CryptName;
                                 break;
                             case "onefile":
-                                wd.Output = OutputMode.OneFile;
+                                wd.Output = OutputMode.Compressed;
                                 break;
                             default:
                                 if (!quiet) Console.WriteLine(Extension.GetResString("helpstr"));
@@ -159,7 +159,8 @@ namespace CryptoManager
                             if (!quiet) Console.WriteLine(Extension.GetResString("helpstr"));
                             return;
                         }
-                        wd.Targets = new string[1] { args[i] };
+                        wd.Targets = new string[1] { System.IO.Path.GetFullPath(args[i]).TrimEnd(System.IO.Path.DirectorySeparatorChar) };
+                        wd.Destination = wd.Targets.First() + CryptoTask.FILE_EXT;
                         break;
                     default:
                         if (!quiet) Console.WriteLine(Extension.GetResString("helpstr"));
@@ -168,7 +169,7 @@ namespace CryptoManager
             }
 
             // If needed parameters are missings, display help-string !
-            if (wd.Method == CryptoAction.None || wd.EraseMode == SecureEraseMode.None || wd.Output == OutputMode.None ||
+            if (wd.Method == CryptoAction.Undefined || wd.EraseMode == SecureEraseMode.Undefined || wd.Output == OutputMode.Undefined ||
                 wd.Targets == null || !(password.Length > 0 ^ crtPath.Length > 0))
             {
                 if (!quiet) Console.WriteLine(Extension.GetResString("helpstr"));
@@ -184,8 +185,7 @@ namespace CryptoManager
                 try
                 {
                     // Load certificate
-                    var cert = new X509Certificate2();
-                    cert.Import(crtPath);
+                    var cert = new X509Certificate2(crtPath);
                     crypto = new X509Cryptobject(cert, _askFunc);
                     if (!crypto.CanDecrypt &&
                         (quiet || (MessageBox.Show(Extension.GetResString("certprivkey"), Extension.GetResString("warn"),

@@ -190,98 +190,103 @@ namespace F.Security.Cryptography
 
 		private void StartInternal()
 		{
-			int cntNb = Count();
-			InitCoutner(cntNb);
-			if (cntNb > 0)
+			try
 			{
-				string val;
-				if (CurrentWorkData.Method == CryptoAction.Encrypt)
+				int cntNb = Count();
+				InitCoutner(cntNb);
+				if (cntNb > 0)
 				{
-					if (CurrentWorkData.Output == OutputMode.Compressed)
+					string val;
+					if (CurrentWorkData.Method == CryptoAction.Encrypt)
 					{
-						ChangerAction("actcrypt".GetResString());
-						try
+						if (CurrentWorkData.Output == OutputMode.Compressed)
 						{
-							EncryptTree(CurrentWorkData.Targets, CurrentWorkData.Destination);
-						}
-						catch (Exception ex)
-						{
-							Notify(ex.Message);
+							ChangerAction("actcrypt".GetResString());
+							try
+							{
+								EncryptTree(CurrentWorkData.Targets, CurrentWorkData.Destination);
+							}
+							catch (Exception ex)
+							{
+								Notify(ex.Message);
 							
-							LogInternal(ex.Message);
-							LogInternal(ex.StackTrace);
+								LogInternal(ex.Message);
+								LogInternal(ex.StackTrace);
 
-							if (File.Exists(CurrentWorkData.Destination))
-								SecureFile.Delete(CurrentWorkData.Destination, CurrentWorkData.EraseMode);
-							return;
+								if (File.Exists(CurrentWorkData.Destination))
+									SecureFile.Delete(CurrentWorkData.Destination, CurrentWorkData.EraseMode);
+								return;
+							}
+							// annulé, on supprime tout.
+							if (CurrentTaskState.Canceled)
+							{
+								if (File.Exists(CurrentWorkData.Destination))
+									SecureFile.Delete(CurrentWorkData.Destination, CurrentWorkData.EraseMode);
+								return;
+							}
+							Inc();
+							foreach (string s in CurrentWorkData.Targets)
+							{
+								val = s;
+								if (Directory.Exists(val))
+									SecureDirectory.Delete(val, CurrentWorkData.EraseMode);
+								else if (File.Exists(val))
+									SecureFile.Delete(val, CurrentWorkData.EraseMode);
+							}
 						}
-						// annulé, on supprime tout.
-						if (CurrentTaskState.Canceled)
+						else
 						{
-							if (File.Exists(CurrentWorkData.Destination))
-								SecureFile.Delete(CurrentWorkData.Destination, CurrentWorkData.EraseMode);
-							return;
-						}
-						Inc();
-						foreach (string s in CurrentWorkData.Targets)
-						{
-							val = s;
-							if (Directory.Exists(val))
-								SecureDirectory.Delete(val, CurrentWorkData.EraseMode);
-							else if (File.Exists(val))
-								SecureFile.Delete(val, CurrentWorkData.EraseMode);
+							foreach (string s in CurrentWorkData.Targets)
+							{
+								val = s;
+								if (Directory.Exists(val))
+									FolderEncrypt(val);
+								else if (File.Exists(val))
+									FileEncrypt(val);
+
+
+								if (CurrentTaskState.Canceled)
+								{
+									break;
+								}
+							}
 						}
 					}
-					else
+					else if (CurrentWorkData.Method == CryptoAction.Decrypt)
 					{
 						foreach (string s in CurrentWorkData.Targets)
 						{
 							val = s;
 							if (Directory.Exists(val))
-								FolderEncrypt(val);
+								FolderDecrypt(val);
 							else if (File.Exists(val))
-								FileEncrypt(val);
-
+							{
+								if (EncryptedTree.Validate(val) >= 0)
+								{
+									DecryptTree(val,Path.GetDirectoryName(val));
+								}
+								else
+								{
+									FileDecrypt(val, DecryptFileName(val));
+								}
+							}
 
 							if (CurrentTaskState.Canceled)
 							{
 								break;
 							}
 						}
-					}
-				}
-				else if (CurrentWorkData.Method == CryptoAction.Decrypt)
-				{
-					foreach (string s in CurrentWorkData.Targets)
-					{
-						val = s;
-						if (Directory.Exists(val))
-							FolderDecrypt(val);
-						else if (File.Exists(val))
-						{
-							if (EncryptedTree.Validate(val) >= 0)
-							{
-								DecryptTree(val,Path.GetDirectoryName(val));
-							}
-							else
-							{
-								FileDecrypt(val, DecryptFileName(val));
-							}
-						}
 
-						if (CurrentTaskState.Canceled)
-						{
-							break;
-						}
 					}
-
 				}
 			}
+			finally
+			{
+				ResetEvent.Set();
 
-			ResetEvent.Set();
-
-			if (_finished != null)
-				_finished();
+				if (_finished != null)
+					_finished();
+			}
 		}
 
 		#region ALL
@@ -1010,7 +1015,7 @@ namespace F.Security.Cryptography
 							{
 								Inc();
 								tmp = SecureFile.Open(fi);
-								et.Add(Path.GetFileName(fi), (Path.GetDirectoryName(fi).Substring(Path.GetDirectoryName(dir).Length)).TrimStart('\\'), tmp);
+								et.Add(Path.GetFileName(fi), (Path.GetDirectoryName(fi).Substring(Path.GetDirectoryName(dir).Length)).TrimStart(Path.DirectorySeparatorChar), tmp);
 								tmp.Close();
 							}
 						}
