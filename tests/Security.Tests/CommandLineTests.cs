@@ -6,15 +6,8 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary> CryptoManager.exe en ligne de commande, lancé comme l'utilisateur le lance (mono). </summary>
-    public class CommandLineTests : IDisposable
+    public class CommandLineTests : TempDirectory
     {
-        readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cm-" + Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose()
-        {
-            Directory.Delete(_dir, true);
-        }
-
         internal static string Run(string dir, string args)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CryptoManager.exe");
@@ -51,9 +44,7 @@ namespace Security.Tests
         [Fact]
         public void FolderWithEncryptedNames()
         {
-            Directory.CreateDirectory(Path.Combine(_dir, "docs", "sub"));
-            File.WriteAllText(Path.Combine(_dir, "docs", "a.txt"), "a");
-            File.WriteAllText(Path.Combine(_dir, "docs", "sub", "b.txt"), "b");
+            Tree();
 
             Run(_dir, "-encrypt -mode r01r -out rename -pwd p -in docs");
             Assert.False(Directory.Exists(Path.Combine(_dir, "docs", "sub")));
@@ -69,9 +60,7 @@ namespace Security.Tests
         [Fact]
         public void FolderInOneFile()
         {
-            Directory.CreateDirectory(Path.Combine(_dir, "docs", "sub"));
-            File.WriteAllText(Path.Combine(_dir, "docs", "a.txt"), "a");
-            File.WriteAllText(Path.Combine(_dir, "docs", "sub", "b.txt"), "b");
+            Tree();
 
             Run(_dir, "-e -mode rand7 -out onefile -pwd p -in docs/");
             Assert.False(Directory.Exists(Path.Combine(_dir, "docs")));

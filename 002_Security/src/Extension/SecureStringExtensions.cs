@@ -56,7 +56,7 @@ namespace F.Security.Extension {
 			IntPtr pData = IntPtr.Zero;
 			try {
 				pData = Marshal.SecureStringToBSTR(data);
-				return Marshal.PtrToStringAuto(pData);
+				return Marshal.PtrToStringBSTR(pData);
 			} finally {
 				if (pData != IntPtr.Zero) Marshal.ZeroFreeBSTR(pData);
 			}
@@ -80,7 +80,7 @@ namespace F.Security.Extension {
 			IntPtr pData = IntPtr.Zero;
 			try {
 				pData = Marshal.SecureStringToBSTR(password);
-				using (PasswordDeriveBytes pdb = new PasswordDeriveBytes(Marshal.PtrToStringAuto(pData), Encoding.ASCII.GetBytes(Marshal.PtrToStringAuto(pData)), Enum.GetName(typeof(F.Security.Cryptography.Hash), hash), 2)) {
+				using (PasswordDeriveBytes pdb = new PasswordDeriveBytes(Marshal.PtrToStringBSTR(pData), Encoding.ASCII.GetBytes(Marshal.PtrToStringBSTR(pData)), Enum.GetName(typeof(F.Security.Cryptography.Hash), hash), 2)) {
 					using (RijndaelManaged rij = new RijndaelManaged()) {
 						rij.Mode = CipherMode.CBC;
 						return rij.CreateEncryptor(pdb.GetBytes(32), pdb.GetBytes(16));
@@ -108,7 +108,7 @@ namespace F.Security.Extension {
 			IntPtr pData = IntPtr.Zero;
 			try {
 				pData = Marshal.SecureStringToBSTR(password);
-				using (PasswordDeriveBytes pdb = new PasswordDeriveBytes(Marshal.PtrToStringAuto(pData), Encoding.ASCII.GetBytes(Marshal.PtrToStringAuto(pData)), Enum.GetName(typeof(F.Security.Cryptography.Hash), hash), 2)) {
+				using (PasswordDeriveBytes pdb = new PasswordDeriveBytes(Marshal.PtrToStringBSTR(pData), Encoding.ASCII.GetBytes(Marshal.PtrToStringBSTR(pData)), Enum.GetName(typeof(F.Security.Cryptography.Hash), hash), 2)) {
 					using (RijndaelManaged rij = new RijndaelManaged()) {
 						rij.Mode = CipherMode.CBC;
 						return rij.CreateDecryptor(pdb.GetBytes(32), pdb.GetBytes(16));
@@ -142,7 +142,7 @@ namespace F.Security.Extension {
 			try {
 				pData = Marshal.SecureStringToBSTR(password);
 				try {
-					using (PasswordDeriveBytes pdb = new PasswordDeriveBytes(Marshal.PtrToStringAuto(pData), Encoding.ASCII.GetBytes(Marshal.PtrToStringAuto(pData)), Enum.GetName(typeof(F.Security.Cryptography.Hash), hash), 2)) {
+					using (PasswordDeriveBytes pdb = new PasswordDeriveBytes(Marshal.PtrToStringBSTR(pData), Encoding.ASCII.GetBytes(Marshal.PtrToStringBSTR(pData)), Enum.GetName(typeof(F.Security.Cryptography.Hash), hash), 2)) {
 						key = pdb.GetBytes(32);
 						iv = pdb.GetBytes(16);
 						pdb.Reset();

@@ -1083,6 +1083,7 @@ namespace F.Security.Cryptography
 						ChangerFichier(dir);
 
 						ef.DecryptData(outFile, _co);
+						outFile.Close();
 					}
 				}
 				catch (Exception ex)

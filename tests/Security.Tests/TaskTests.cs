@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using F.Security.Cryptography;
+using F.Security.IO;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary> CryptoTask, le moteur des dépôts de la fenêtre (G2, G3) et de la ligne de commande. </summary>
+    public class TaskTests : TempDirectory
+    {
+        static CryptoTask Run(CryptoAction method, OutputMode output, string destination, string target, bool cancel = false)
+        {
+            var wd = new WorkData { Method = method, Output = output, Mode = SecureDataMode.Password, EraseMode = SecureEraseMode.Rand, Destination = destination, Targets = new[] { target } };
+            var task = new CryptoTask(new PasswordCryptobject("secret"), wd, q => true);
+            var finished = new ManualResetEventSlim();
+            task.Finished += finished.Set;
+            if (cancel) task.Cancel();
+            task.Start();
+            Assert.True(task.ResetEvent.Wait(60000));
+            Assert.True(finished.Wait(60000));
+            return task;
+        }
+
+        [Fact]
+        public void FolderWithEncryptedNamesAndBack()
+        {
+            var docs = Tree();
+            var wd = new WorkData { Method = CryptoAction.Encrypt, Output = OutputMode.CryptName, EraseMode = SecureEraseMode.Rand, Targets = new[] { docs } };
+            var task = new CryptoTask(new PasswordCryptobject("secret"), wd, q => true);
+            int total = -1, steps = 0;
+            task.Init += n => total = n;
+            task.Increment += () => steps++;
+            task.Start();
+            task.ResetEvent.Wait();
+            Assert.Equal(2, total);
+            Assert.Equal(2, steps);
+            Assert.Empty(Directory.GetFiles(docs, "*.txt", SearchOption.AllDirectories));
+
+            Run(CryptoAction.Decrypt, OutputMode.CryptName, null, docs);
+            Assert.Equal("a", File.ReadAllText(Path.Combine(docs, "a.txt")));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(docs, "sub", "b.txt")));
+            Assert.Equal(2, Directory.GetFiles(docs, "*", SearchOption.AllDirectories).Length);
+        }
+
+        [Fact]
+        public void OneFileArchiveAndBack()
+        {
+            var docs = Tree();
+            var archive = docs + CryptoTask.FILE_EXT;
+
+            Run(CryptoAction.Encrypt, OutputMode.Compressed, archive, docs);
+            Assert.False(Directory.Exists(docs));
+            Assert.Equal(2, EncryptedTree.Validate(archive));
+
+            Run(CryptoAction.Decrypt, OutputMode.Compressed, null, archive);
+            Assert.Equal("a", File.ReadAllText(Path.Combine(docs, "a.txt")));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(docs, "sub", "b.txt")));
+        }
+
+        [Fact]
+        public void FailedOneFileEncryptionStillEnds()
+        {
+            var docs = Tree();
+
+            var task = Run(CryptoAction.Encrypt, OutputMode.Compressed, Path.Combine(_dir, "nothere", "x.cmcrypted"), docs);
+            Assert.True(task.CurrentTaskState.Canceled);
+            Assert.True(File.Exists(Path.Combine(docs, "sub", "b.txt")));
+        }
+
+        [Fact]
+        public void CancelKeepsTheOriginals()
+        {
+            var docs = Tree();
+
+            Run(CryptoAction.Encrypt, OutputMode.Normal, null, docs, cancel: true);
+            Assert.Equal(new[] { "a.txt", "b.txt" }, Directory.GetFiles(docs, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(n => n));
+        }
+    }
+}
