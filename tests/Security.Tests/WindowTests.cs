@@ -29,9 +29,9 @@ namespace Security.Tests
             base.Dispose();
         }
 
-        T Get<T>(string name) where T : class
+        T Get<T>(string name) where T : Control
         {
-            return typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_form) as T;
+            return (T)_form.Find(name);
         }
 
         void Call(string method, params object[] args)
