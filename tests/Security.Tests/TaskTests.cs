@@ -11,16 +11,22 @@ namespace Security.Tests
     /// <summary> CryptoTask, le moteur des dépôts de la fenêtre (G2, G3) et de la ligne de commande. </summary>
     public class TaskTests : TempDirectory
     {
-        static CryptoTask Run(CryptoAction method, OutputMode output, string destination, string target, bool cancel = false)
+        static CryptoTask Run(CryptoAction method, OutputMode output, string destination, string target, bool cancel = false, Action<string> alert = null)
         {
             var wd = new WorkData { Method = method, Output = output, Mode = SecureDataMode.Password, EraseMode = SecureEraseMode.Rand, Destination = destination, Targets = new[] { target } };
             var task = new CryptoTask(new PasswordCryptobject("secret"), wd, q => true);
             var finished = new ManualResetEventSlim();
             task.Finished += finished.Set;
+            if (alert != null) task.Alert += alert;
             if (cancel) task.Cancel();
+            object unhandled = null;
+            UnhandledExceptionEventHandler crash = (s, e) => unhandled = e.ExceptionObject;
+            AppDomain.CurrentDomain.UnhandledException += crash;
             task.Start();
             Assert.True(task.ResetEvent.Wait(60000));
             Assert.True(finished.Wait(60000));
+            AppDomain.CurrentDomain.UnhandledException -= crash;
+            Assert.Null(unhandled);
             return task;
         }
 
@@ -77,6 +83,23 @@ namespace Security.Tests
 
             Run(CryptoAction.Encrypt, OutputMode.Normal, null, docs, cancel: true);
             Assert.Equal(new[] { "a.txt", "b.txt" }, Directory.GetFiles(docs, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void DecryptionOfWhatItCannotReadEnds()
+        {
+            var archive = Path.Combine(_dir, "cert.cmcrypted");
+            using (var et = new EncryptedTree(archive, new X509Cryptobject(new System.Security.Cryptography.X509Certificates.X509Certificate2(CommandLineTests.Cert("test.cer"))), EncryptedTreeMode.Write))
+                et.Add("a.txt", string.Empty, new MemoryStream(new byte[] { 1 }));
+            string alert = null;
+            Assert.True(Run(CryptoAction.Decrypt, OutputMode.Normal, null, archive, alert: m => alert = m).CurrentTaskState.Canceled);
+            Assert.NotNull(alert);
+            Assert.True(File.Exists(archive));
+
+            var notes = Path.Combine(_dir, "notes.txt");
+            File.WriteAllText(notes, "n");
+            Run(CryptoAction.Decrypt, OutputMode.Normal, null, notes);
+            Assert.Equal("n", File.ReadAllText(notes));
         }
     }
 }

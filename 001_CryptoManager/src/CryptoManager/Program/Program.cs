@@ -212,7 +212,7 @@ namespace CryptoManager
             var alertLine = baseline + 4;
             var tot = 0D;
            
-            var task = new CryptoTask(crypto, wd, null);
+            var task = new CryptoTask(crypto, wd, _askFunc);
 
             if (!quiet)
             {

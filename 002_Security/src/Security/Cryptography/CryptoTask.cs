@@ -265,7 +265,7 @@ namespace F.Security.Cryptography
 								{
 									DecryptTree(val,Path.GetDirectoryName(val));
 								}
-								else
+								else if (val.EndsWith(FILE_EXT))
 								{
 									FileDecrypt(val, DecryptFileName(val));
 								}
@@ -1060,9 +1060,9 @@ namespace F.Security.Cryptography
 				throw new FileNotFoundException(baseFile);
 
 			FileStream outFile = null;
-			using (EncryptedTree et = new EncryptedTree(baseFile, _co, EncryptedTreeMode.Read))
+			try
 			{
-				try
+				using (EncryptedTree et = new EncryptedTree(baseFile, _co, EncryptedTreeMode.Read))
 				{
 
 					string dir;
@@ -1086,34 +1086,34 @@ namespace F.Security.Cryptography
 						outFile.Close();
 					}
 				}
-				catch (Exception ex)
-				{
-					CurrentTaskState.Canceled = true;
+			}
+			catch (Exception ex)
+			{
+				CurrentTaskState.Canceled = true;
 
-					if (outFile != null)
+				if (outFile != null)
+				{
+					try { outFile.Close(); }
+					catch { }
+				}
+
+				foreach (string done in CurrentTaskState.Done)
+				{
+					Dec();
+					if (File.Exists(done))
 					{
-						try { outFile.Close(); }
+						try { SecureFile.Delete(done, SecureEraseMode.RandRand); }
 						catch { }
 					}
-
-					foreach (string done in CurrentTaskState.Done)
-					{
-						Dec();
-						if (File.Exists(done))
-						{
-							try { SecureFile.Delete(done, SecureEraseMode.RandRand); }
-							catch { }
-						}
-					}
-
-					Extensions.PreserveStackTrace(ex);
-					
-					Notify(ex.Message);
-					LogInternal(ex.Message);
-					LogInternal(ex.StackTrace);
-
-					return false;
 				}
+
+				Extensions.PreserveStackTrace(ex);
+				
+				Notify(ex.Message);
+				LogInternal(ex.Message);
+				LogInternal(ex.StackTrace);
+
+				return false;
 			}
 			return true;
 		}
