@@ -109,10 +109,18 @@ namespace Security.Tests
                 Assert.Equal("****", box.Text);
                 Assert.Equal(string.Empty, box.SelectedText);
 
+                var secret = new SecureString();
+                secret.AppendChar('o');
+                secret.AppendChar('k');
+                box.SecureText = secret;
+                Assert.Equal("**", box.Text);
+                box.Press("!");
+                Assert.Equal("ok!", box.SecureText.ToStringUnsafe());
+
                 box.MakeReadOnly();
                 box.Press("e");
                 box.Key(Keys.Back);
-                Assert.Equal("bZ!c", box.SecureText.ToStringUnsafe());
+                Assert.Equal("ok!", box.SecureText.ToStringUnsafe());
             }
         }
     }

@@ -35,6 +35,7 @@ namespace Security.Tests
 
             Assert.Equal(data, changed.Transform("two".CreateDecryptor()));
             Assert.Equal(data, new MemoryStream(crypted).Transform("one".CreateDecryptor()));
+            Assert.Null(crypted.Change("wrong".CreateDecryptor(), "two".CreateEncryptor()));
         }
 
         [Theory]
@@ -71,6 +72,7 @@ namespace Security.Tests
             {
                 var values = Enumerable.Range(0, 500).Select(i => rng.GetInt(1, 3)).ToList();
                 Assert.Equal(new[] { 1, 2, 3 }, values.Distinct().OrderBy(v => v));
+                Assert.InRange(Enumerable.Range(0, 2000).Count(i => rng.GetInt(0, 1) == 0), 850, 1150);
                 Assert.Equal(12, rng.GetString(12).Length);
             }
         }

@@ -101,5 +101,60 @@ namespace Security.Tests
             Run(CryptoAction.Decrypt, OutputMode.Normal, null, notes);
             Assert.Equal("n", File.ReadAllText(notes));
         }
+
+        static CryptoTask RunAll(CryptoAction method, Func<string, bool> ask, params string[] targets)
+        {
+            var wd = new WorkData { Method = method, Output = OutputMode.Normal, EraseMode = SecureEraseMode.Rand, Targets = targets };
+            var task = new CryptoTask(new PasswordCryptobject("secret"), wd, ask);
+            task.Start();
+            Assert.True(task.ResetEvent.Wait(60000));
+            return task;
+        }
+
+        [Fact]
+        public void EachTargetKeepsWhatItDid()
+        {
+            var docs = Tree();
+            var other = Directory.CreateDirectory(Path.Combine(_dir, "other")).FullName;
+            File.WriteAllText(Path.Combine(other, "c.txt"), "c");
+            File.WriteAllText(Path.Combine(other, "c.txt" + CryptoTask.FILE_EXT), "old");
+
+            // Pas d'écrasement : la deuxième cible est annulée, la première reste chiffrée.
+            Assert.True(RunAll(CryptoAction.Encrypt, q => false, docs, other).CurrentTaskState.Canceled);
+            Assert.Equal("c", File.ReadAllText(Path.Combine(other, "c.txt")));
+            Assert.Equal(2, Directory.GetFiles(docs, "*" + CryptoTask.FILE_EXT, SearchOption.AllDirectories).Length);
+
+            // Une archive illisible après le dossier ne reprend pas ce qui a été déchiffré.
+            var archive = Path.Combine(_dir, "cert.cmcrypted");
+            using (var et = new EncryptedTree(archive, new X509Cryptobject(new System.Security.Cryptography.X509Certificates.X509Certificate2(CommandLineTests.Cert("test.cer"))), EncryptedTreeMode.Write))
+                et.Add("z.txt", string.Empty, new MemoryStream(new byte[] { 1 }));
+            RunAll(CryptoAction.Decrypt, q => true, docs, archive);
+            Assert.Equal("a", File.ReadAllText(Path.Combine(docs, "a.txt")));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(docs, "sub", "b.txt")));
+        }
+
+        [Fact]
+        public void NamesTableKeptWhenAFolderCannotBeRestored()
+        {
+            var docs = Tree();
+            Run(CryptoAction.Encrypt, OutputMode.CryptName, null, docs);
+            Directory.CreateDirectory(Path.Combine(docs, "sub", "new"));
+
+            Run(CryptoAction.Decrypt, OutputMode.CryptName, null, docs);
+            Assert.Equal("a", File.ReadAllText(Path.Combine(docs, "a.txt")));
+            Assert.True(File.Exists(Path.Combine(docs, CryptoTask.TABLE_FILE + CryptoTask.FILE_EXT)));
+        }
+
+        [Fact]
+        public void LockedOutputIsReported()
+        {
+            var c = Path.Combine(_dir, "c.txt");
+            File.WriteAllText(c, "c");
+            string alert = null;
+            using (File.Open(c + CryptoTask.FILE_EXT, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                Assert.True(Run(CryptoAction.Encrypt, OutputMode.Normal, null, c, alert: m => alert = m).CurrentTaskState.ErrorOccured);
+            Assert.NotNull(alert);
+            Assert.Equal("c", File.ReadAllText(c));
+        }
     }
 }

@@ -138,9 +138,10 @@ namespace F.Security.Extension {
 			} catch {
 				return null;
 			} finally {
-				if (msEncrypt != null) msEncrypt.Close();
+				try { if (csCrypt != null) csCrypt.Close(); } // après un échec, la fermeture retente le dernier bloc
+				catch { }
 				if (csDecrypt != null) csDecrypt.Close();
-				if (csCrypt != null) csCrypt.Close();
+				if (msEncrypt != null) msEncrypt.Close();
 			}
 		}
 

@@ -28,7 +28,7 @@ namespace F.Security.Extension {
 			decimal denominator = UInt64.MaxValue;
 			double rndDouble = (double)(head / denominator);
 
-			return Math.Min(Math.Max(minInclusive + (int)Math.Round((((maxInclusive + 1d) - minInclusive) * rndDouble)), minInclusive), maxInclusive);
+			return Math.Min(Math.Max(minInclusive + (int)Math.Floor((((maxInclusive + 1d) - minInclusive) * rndDouble)), minInclusive), maxInclusive);
 		}
 		/// <summary>
 		/// Renvoit une chaine aléatoire.

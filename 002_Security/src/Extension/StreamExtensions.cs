@@ -27,7 +27,7 @@ namespace F.Security.Extension {
 				case SecureEraseMode.RandZeroOneRand :
 					FillWithRandomData(fsIn);
 					FillWithZero(fsIn);
-					FillWithByte(fsIn, 0x0F);
+					FillWithByte(fsIn, 0xFF);
 					FillWithRandomData(fsIn);
 					break;
 				case SecureEraseMode.Rand7 :

@@ -75,11 +75,17 @@ namespace F.Security.Cryptography
             {
                 if (!stream.CanRead) throw new NotSupportedException("non-readable stream");
                 _xdoc.XmlResolver = null;
-                _xdoc.Load(stream);
-                if ((_xdoc.SelectSingleNode("/EncryptedTree/EncryptedFileMethod").InnerText.Equals("Password") == false && co is PasswordCryptobject) ||
-                    (_xdoc.SelectSingleNode("/EncryptedTree/EncryptedFileMethod").InnerText.Equals("X509Certificate") == false && co is X509Cryptobject))
-                    throw new InvalidOperationException(_xdoc.SelectSingleNode("/EncryptedTree/EncryptedFileMethod").InnerText);
-                stream.Dispose();
+                try
+                {
+                    _xdoc.Load(stream);
+                    if ((_xdoc.SelectSingleNode("/EncryptedTree/EncryptedFileMethod").InnerText.Equals("Password") == false && co is PasswordCryptobject) ||
+                        (_xdoc.SelectSingleNode("/EncryptedTree/EncryptedFileMethod").InnerText.Equals("X509Certificate") == false && co is X509Cryptobject))
+                        throw new InvalidOperationException(_xdoc.SelectSingleNode("/EncryptedTree/EncryptedFileMethod").InnerText);
+                }
+                finally
+                {
+                    stream.Dispose();
+                }
             }
 
             _mode = mode;
@@ -235,13 +241,14 @@ namespace F.Security.Cryptography
         public static int Validate(string xmlDoc)
         {
             Stream schemaStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(typeof(Cryptobject), "EncryptedTree.xsd");
+            XmlReader _xrVerif = null;
             try
             {
                 int cnt = 0;
                 XmlReaderSettings _xrsVerif = new XmlReaderSettings();
                 _xrsVerif.Schemas.Add(null, XmlReader.Create(schemaStream));
                 _xrsVerif.ValidationType = ValidationType.Schema;
-                XmlReader _xrVerif = XmlReader.Create(xmlDoc, _xrsVerif);
+                _xrVerif = XmlReader.Create(xmlDoc, _xrsVerif);
                 XmlDocument tmpDoc = new XmlDocument();
                 tmpDoc.Load(_xrVerif);
 
@@ -270,6 +277,8 @@ namespace F.Security.Cryptography
             }
             finally
             {
+                if (_xrVerif != null)
+                    _xrVerif.Close();
                 if (schemaStream != null)
                     schemaStream.Close();
             }

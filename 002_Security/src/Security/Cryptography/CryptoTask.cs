@@ -280,6 +280,15 @@ namespace F.Security.Cryptography
 					}
 				}
 			}
+			catch (Exception ex)
+			{
+				Notify(ex.Message);
+
+				LogInternal(ex.Message);
+				LogInternal(ex.StackTrace);
+
+				CurrentTaskState.ErrorOccured = true;
+			}
 			finally
 			{
 				ResetEvent.Set();
@@ -445,6 +454,7 @@ namespace F.Security.Cryptography
 				
 				LogInternal(ex.Message);
 				LogInternal(ex.StackTrace);
+				return;
 			}
 			finally
 			{
@@ -488,6 +498,8 @@ namespace F.Security.Cryptography
 			bool cryptFileName = CurrentWorkData.Output == OutputMode.CryptName;
 
 			string dataFile = Path.Combine(dirBase, TABLE_FILE + FILE_EXT);
+
+			CurrentTaskState.Done.Clear();
 
 			foreach (string s in Directory.GetFiles(dirBase, "*", SearchOption.AllDirectories))
 			{
@@ -589,7 +601,7 @@ namespace F.Security.Cryptography
 						lock (_locker) { if (_ow == null)_ow = _askFunc.Invoke("warnfex".GetResString() + outPath); }
 						if (!_ow.Value)
 						{
-							SecureFile.Delete(fichier, CurrentWorkData.EraseMode);
+							Cancel();
 							return;
 						}
 
@@ -668,6 +680,7 @@ namespace F.Security.Cryptography
 		{
 			bool ro = false;
 			ChangerAction("actprep".GetResString());
+			CurrentTaskState.Done.Clear();
 
 			string val;
 			foreach (string s in Directory.GetFiles(dirBase, "*" + FILE_EXT, SearchOption.AllDirectories))
@@ -707,6 +720,8 @@ namespace F.Security.Cryptography
 			}
 
 			string dataFile = Path.Combine(dirBase, TABLE_FILE + FILE_EXT);
+			if (Directory.GetFiles(dirBase, "*" + FILE_EXT, SearchOption.AllDirectories).Length == 0)
+				return true;
 			try
 			{
 				_co.CheckPassword(Directory.GetFiles(dirBase, "*" + FILE_EXT, SearchOption.AllDirectories)[0]);
@@ -1002,11 +1017,11 @@ namespace F.Security.Cryptography
 			if (targets == null)
 				throw new ArgumentNullException("targets");
 
+			FileStream tmp = null;
 			try
 			{
 				using (EncryptedTree et = new EncryptedTree(fileDest, _co, EncryptedTreeMode.Write))
 				{
-					FileStream tmp;
 					foreach (string dir in targets)
 					{
 						if (Directory.Exists(dir))
@@ -1034,6 +1049,12 @@ namespace F.Security.Cryptography
 			catch (Exception ex)
 			{
 				CurrentTaskState.Canceled = true;
+
+				if (tmp != null)
+				{
+					try { tmp.Close(); }
+					catch { }
+				}
 				
 				if (File.Exists(fileDest))
 					File.Delete(fileDest);
@@ -1060,6 +1081,7 @@ namespace F.Security.Cryptography
 				throw new FileNotFoundException(baseFile);
 
 			FileStream outFile = null;
+			CurrentTaskState.Done.Clear();
 			try
 			{
 				using (EncryptedTree et = new EncryptedTree(baseFile, _co, EncryptedTreeMode.Read))

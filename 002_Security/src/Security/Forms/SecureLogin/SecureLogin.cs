@@ -98,7 +98,7 @@ namespace F.Security
         {
             _password.MakeReadOnly();
             if (_useList)
-                foreach (var c in (cbLogin.SelectedValue as string))
+                foreach (var c in (cbLogin.SelectedValue as string) ?? string.Empty)
                     _login.AppendChar(c);
             else
                 foreach (var c in tbLogin.Text)

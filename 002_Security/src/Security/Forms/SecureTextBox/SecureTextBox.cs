@@ -17,6 +17,7 @@ namespace F.Security
         public SecureTextBox()
         {
             PasswordChar = '*';
+            ShortcutsEnabled = false;
             SecureText = new SecureString();
             ForbiddenChars = new char[0];
         }
@@ -24,6 +25,7 @@ namespace F.Security
         public SecureTextBox(SecureString secureString)
         {
             PasswordChar = '*';
+            ShortcutsEnabled = false;
             SecureText = secureString == null ? new SecureString() : secureString;
             ForbiddenChars = new char[0];
         }
@@ -41,7 +43,12 @@ namespace F.Security
         public SecureString SecureText
         {
             get { return _text; }
-            set { _text = value; }
+            set
+            {
+                _text = value;
+                base.Text = new string(PasswordChar, value.Length);
+                SelectionStart = value.Length;
+            }
         }
 
         #endregion
