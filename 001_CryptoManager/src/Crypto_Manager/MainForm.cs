@@ -348,13 +348,17 @@ namespace CryptoManager
 
 					try
 					{
-						var sw = new StreamWriter(filename);
-
-						sw.Write(log.ToString());
-						sw.Flush();
-						sw.Close();
+						using (var sw = new StreamWriter(filename))
+						{
+							sw.Write(log.ToString());
+							sw.Flush();
+						}
 
 						MessageBox.Show(Extension.GetResString("logcreated") + filename);
+					}
+					catch (Exception ex)
+					{
+						MessageBox.Show(ex.Message, Extension.GetResString("err"));
 					}
 					finally
 					{
@@ -419,13 +423,17 @@ namespace CryptoManager
 
 						try
 						{
-							var sw = new StreamWriter(filename);
-
-							sw.Write(log.ToString());
-							sw.Flush();
-							sw.Close();
+							using (var sw = new StreamWriter(filename))
+							{
+								sw.Write(log.ToString());
+								sw.Flush();
+							}
 
 							MessageBox.Show(Extension.GetResString("logcreated") + filename);
+						}
+						catch (Exception ex)
+						{
+							MessageBox.Show(ex.Message, Extension.GetResString("err"));
 						}
 						finally
 						{
@@ -575,9 +583,15 @@ namespace CryptoManager
 
 						Clipboard.SetText(decrypted);
 					}
-					catch
+					catch (System.Security.Cryptography.CryptographicException)
 					{
 						MessageBox.Show(Extension.GetResString("pwdbad"), Extension.GetResString("err"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+						return;
+					}
+					catch (Exception ex)
+					{
+						MessageBox.Show(ex.Message, Extension.GetResString("err"), MessageBoxButtons.OK, MessageBoxIcon.Error);
 
 						return;
 					}

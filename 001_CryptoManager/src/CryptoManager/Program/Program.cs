@@ -178,7 +178,7 @@ namespace CryptoManager
             
             Cryptobject crypto;
 
-            if (!string.IsNullOrWhiteSpace(password))
+            if (password.Length > 0)
                 crypto = new PasswordCryptobject(password, _askFunc);
             else
             {
@@ -233,6 +233,7 @@ namespace CryptoManager
             }
 
             var errors = new StringBuilder();
+            task.Log += message => errors.AppendLine(message);
 
             task.Start();
             task.ResetEvent.Wait(); // Wait for thread end.
