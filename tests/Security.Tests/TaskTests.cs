@@ -13,8 +13,17 @@ namespace Security.Tests
     {
         static CryptoTask Run(CryptoAction method, OutputMode output, string destination, string target, bool cancel = false, Action<string> alert = null)
         {
-            var wd = new WorkData { Method = method, Output = output, Mode = SecureDataMode.Password, EraseMode = SecureEraseMode.Rand, Destination = destination, Targets = new[] { target } };
-            var task = new CryptoTask(new PasswordCryptobject("secret"), wd, q => true);
+            return Run(new WorkData { Method = method, Output = output, Mode = SecureDataMode.Password, EraseMode = SecureEraseMode.Rand, Destination = destination, Targets = new[] { target } }, q => true, cancel, alert);
+        }
+
+        static CryptoTask RunAll(CryptoAction method, Func<string, bool> ask, params string[] targets)
+        {
+            return Run(new WorkData { Method = method, Output = OutputMode.Normal, EraseMode = SecureEraseMode.Rand, Targets = targets }, ask);
+        }
+
+        static CryptoTask Run(WorkData wd, Func<string, bool> ask, bool cancel = false, Action<string> alert = null)
+        {
+            var task = new CryptoTask(new PasswordCryptobject("secret"), wd, ask);
             var finished = new ManualResetEventSlim();
             task.Finished += finished.Set;
             if (alert != null) task.Alert += alert;
@@ -85,12 +94,19 @@ namespace Security.Tests
             Assert.Equal(new[] { "a.txt", "b.txt" }, Directory.GetFiles(docs, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(n => n));
         }
 
-        [Fact]
-        public void DecryptionOfWhatItCannotReadEnds()
+        /// <summary> Une archive chiffrée par le certificat, que le mot de passe ne peut pas lire. </summary>
+        string CertArchive()
         {
             var archive = Path.Combine(_dir, "cert.cmcrypted");
             using (var et = new EncryptedTree(archive, new X509Cryptobject(new System.Security.Cryptography.X509Certificates.X509Certificate2(CommandLineTests.Cert("test.cer"))), EncryptedTreeMode.Write))
                 et.Add("a.txt", string.Empty, new MemoryStream(new byte[] { 1 }));
+            return archive;
+        }
+
+        [Fact]
+        public void DecryptionOfWhatItCannotReadEnds()
+        {
+            var archive = CertArchive();
             string alert = null;
             Assert.True(Run(CryptoAction.Decrypt, OutputMode.Normal, null, archive, alert: m => alert = m).CurrentTaskState.Canceled);
             Assert.NotNull(alert);
@@ -100,15 +116,6 @@ namespace Security.Tests
             File.WriteAllText(notes, "n");
             Run(CryptoAction.Decrypt, OutputMode.Normal, null, notes);
             Assert.Equal("n", File.ReadAllText(notes));
-        }
-
-        static CryptoTask RunAll(CryptoAction method, Func<string, bool> ask, params string[] targets)
-        {
-            var wd = new WorkData { Method = method, Output = OutputMode.Normal, EraseMode = SecureEraseMode.Rand, Targets = targets };
-            var task = new CryptoTask(new PasswordCryptobject("secret"), wd, ask);
-            task.Start();
-            Assert.True(task.ResetEvent.Wait(60000));
-            return task;
         }
 
         [Fact]
@@ -125,10 +132,7 @@ namespace Security.Tests
             Assert.Equal(2, Directory.GetFiles(docs, "*" + CryptoTask.FILE_EXT, SearchOption.AllDirectories).Length);
 
             // Une archive illisible après le dossier ne reprend pas ce qui a été déchiffré.
-            var archive = Path.Combine(_dir, "cert.cmcrypted");
-            using (var et = new EncryptedTree(archive, new X509Cryptobject(new System.Security.Cryptography.X509Certificates.X509Certificate2(CommandLineTests.Cert("test.cer"))), EncryptedTreeMode.Write))
-                et.Add("z.txt", string.Empty, new MemoryStream(new byte[] { 1 }));
-            RunAll(CryptoAction.Decrypt, q => true, docs, archive);
+            RunAll(CryptoAction.Decrypt, q => true, docs, CertArchive());
             Assert.Equal("a", File.ReadAllText(Path.Combine(docs, "a.txt")));
             Assert.Equal("b", File.ReadAllText(Path.Combine(docs, "sub", "b.txt")));
         }
