@@ -48,7 +48,7 @@ namespace F.Security.Cryptography
 		Action<string> _log = null;
 		Action _finished = null;
 
-		bool? _ow = null;
+		bool? _overwrite = null;
 		object _locker = new object();
 
 		private Func<string, bool> _askFunc;
@@ -75,14 +75,14 @@ namespace F.Security.Cryptography
 
 		public ManualResetEventSlim ResetEvent { get { return _resetEvent; } set { _resetEvent = value; } }
 
-		public event Action Increment { add { _increment = (Action)Delegate.Combine(_increment, value); } remove { _increment = (Action)Delegate.Remove(_increment, value); } }
-		public event Action Decrement { add { _decrement = (Action)Delegate.Combine(_decrement, value); } remove { _decrement = (Action)Delegate.Remove(_decrement, value); } }
-		public event Action<int> Init { add { _init = (Action<int>)Delegate.Combine(_init, value); } remove { _init = (Action<int>)Delegate.Remove(_init, value); } }
-		public event Action<string> TaskChange { add { _taskChange = (Action<string>)Delegate.Combine(_taskChange, value); } remove { _taskChange = (Action<string>)Delegate.Remove(_taskChange, value); } }
-		public event Action<string> FileChange { add { _fileChange = (Action<string>)Delegate.Combine(_fileChange, value); } remove { _fileChange = (Action<string>)Delegate.Remove(_fileChange, value); } }
-		public event Action<string> Alert { add { _alert = (Action<string>)Delegate.Combine(_alert, value); } remove { _alert = (Action<string>)Delegate.Remove(_alert, value); } }
-		public event Action<string> Log { add { _log = (Action<string>)Delegate.Combine(_log, value); } remove { _log = (Action<string>)Delegate.Remove(_log, value); } }
-		public event Action Finished { add { _finished = (Action)Delegate.Combine(_finished, value); } remove { _finished = (Action)Delegate.Remove(_finished, value); } }
+		public event Action Increment { add { _increment += value; } remove { _increment -= value; } }
+		public event Action Decrement { add { _decrement += value; } remove { _decrement -= value; } }
+		public event Action<int> Init { add { _init += value; } remove { _init -= value; } }
+		public event Action<string> TaskChange { add { _taskChange += value; } remove { _taskChange -= value; } }
+		public event Action<string> FileChange { add { _fileChange += value; } remove { _fileChange -= value; } }
+		public event Action<string> Alert { add { _alert += value; } remove { _alert -= value; } }
+		public event Action<string> Log { add { _log += value; } remove { _log -= value; } }
+		public event Action Finished { add { _finished += value; } remove { _finished -= value; } }
 
 		public void Cancel()
 		{
@@ -123,7 +123,7 @@ namespace F.Security.Cryptography
 				_alert(message);
 		}
 
-		protected void InitCoutner(int cnt)
+		protected void InitCounter(int cnt)
 		{
 			if (_init != null)
 				_init(cnt);
@@ -193,10 +193,9 @@ namespace F.Security.Cryptography
 			try
 			{
 				int cntNb = Count();
-				InitCoutner(cntNb);
+				InitCounter(cntNb);
 				if (cntNb > 0)
 				{
-					string val;
 					if (CurrentWorkData.Method == CryptoAction.Encrypt)
 					{
 						if (CurrentWorkData.Output == OutputMode.Compressed)
@@ -225,9 +224,8 @@ namespace F.Security.Cryptography
 								return;
 							}
 							Inc();
-							foreach (string s in CurrentWorkData.Targets)
+							foreach (string val in CurrentWorkData.Targets)
 							{
-								val = s;
 								if (Directory.Exists(val))
 									SecureDirectory.Delete(val, CurrentWorkData.EraseMode);
 								else if (File.Exists(val))
@@ -236,9 +234,8 @@ namespace F.Security.Cryptography
 						}
 						else
 						{
-							foreach (string s in CurrentWorkData.Targets)
+							foreach (string val in CurrentWorkData.Targets)
 							{
-								val = s;
 								if (Directory.Exists(val))
 									FolderEncrypt(val);
 								else if (File.Exists(val))
@@ -254,9 +251,8 @@ namespace F.Security.Cryptography
 					}
 					else if (CurrentWorkData.Method == CryptoAction.Decrypt)
 					{
-						foreach (string s in CurrentWorkData.Targets)
+						foreach (string val in CurrentWorkData.Targets)
 						{
-							val = s;
 							if (Directory.Exists(val))
 								FolderDecrypt(val);
 							else if (File.Exists(val))
@@ -330,12 +326,12 @@ namespace F.Security.Cryptography
 			}
 
 			// liste des dossiers
-			string[] Dirs = Directory.GetDirectories(path, "*", SearchOption.AllDirectories);
+			string[] dirs = Directory.GetDirectories(path, "*", SearchOption.AllDirectories);
 
 			Stack<string> dirStk = new Stack<string>();
 			Stack<string> prefixStk = new Stack<string>();
 			Stack<string> bckStk = new Stack<string>();
-			foreach (string p in Dirs)
+			foreach (string p in dirs)
 				dirStk.Push(p);
 
 			string oldPath, tmpPath, bckMemory;
@@ -432,9 +428,7 @@ namespace F.Security.Cryptography
 
 			try
 			{
-				 sr = new StreamReader(
-				new MemoryStream(
-				_co.Decrypt(buff)));
+				sr = new StreamReader(new MemoryStream(_co.Decrypt(buff)));
 
 				string line;
 				string[] parts;
@@ -493,17 +487,14 @@ namespace F.Security.Cryptography
 
 			ChangerFichier(string.Empty);
 
-			string val;
-
 			bool cryptFileName = CurrentWorkData.Output == OutputMode.CryptName;
 
 			string dataFile = Path.Combine(dirBase, TABLE_FILE + FILE_EXT);
 
 			CurrentTaskState.Done.Clear();
 
-			foreach (string s in Directory.GetFiles(dirBase, "*", SearchOption.AllDirectories))
+			foreach (string val in Directory.GetFiles(dirBase, "*", SearchOption.AllDirectories))
 			{
-				val = s;
 				FileStream fstmp = null;
 				try
 				{
@@ -586,7 +577,7 @@ namespace F.Security.Cryptography
 				{
 					CurrentTaskState.ErrorOccured = true;
 					state.Break();
-                    	Notify("errcrypt".GetResString());
+					Notify("errcrypt".GetResString());
 					
 					LogInternal(ex.Message);
 					LogInternal(ex.StackTrace);
@@ -598,8 +589,8 @@ namespace F.Security.Cryptography
 					// conserver les attributs que l'on ne peut mettre qu'a la fin.
 					if (File.Exists(outPath))
 					{
-						lock (_locker) { if (_ow == null)_ow = _askFunc.Invoke("warnfex".GetResString() + outPath); }
-						if (!_ow.Value)
+						lock (_locker) { if (_overwrite == null)_overwrite = _askFunc.Invoke("warnfex".GetResString() + outPath); }
+						if (!_overwrite.Value)
 						{
 							Cancel();
 							return;
@@ -682,10 +673,8 @@ namespace F.Security.Cryptography
 			ChangerAction("actprep".GetResString());
 			CurrentTaskState.Done.Clear();
 
-			string val;
-			foreach (string s in Directory.GetFiles(dirBase, "*" + FILE_EXT, SearchOption.AllDirectories))
+			foreach (string val in Directory.GetFiles(dirBase, "*" + FILE_EXT, SearchOption.AllDirectories))
 			{
-				val = s;
 				try
 				{
 					FileStream fs = File.Open(val, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
@@ -956,13 +945,13 @@ namespace F.Security.Cryptography
 			Thread.Sleep(0);
 			if (File.Exists(fileOut))
 			{
-				if (!_ow.HasValue)
+				if (!_overwrite.HasValue)
 				{
 					// PB synchro.
-					_ow = _askFunc.Invoke("warnfex".GetResString() + fileOut);
+					_overwrite = _askFunc.Invoke("warnfex".GetResString() + fileOut);
 				}
 
-				if (!_ow.Value)
+				if (!_overwrite.Value)
 				{
 					Cancel();
 					return false;
