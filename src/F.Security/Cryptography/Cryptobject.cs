@@ -67,7 +67,6 @@ namespace F.Security.Cryptography
             }
 
             MemoryStream msOut = new MemoryStream();
-            ICryptoTransform decryptor = null;
             try
             {
                 Decrypt(fsInMemory, msOut);
@@ -78,7 +77,6 @@ namespace F.Security.Cryptography
             }
             finally
             {
-                if (decryptor != null) decryptor.Dispose();
                 if (fsInMemory != null) fsInMemory.Dispose();
                 if (msOut != null) msOut.Dispose();
                 GC.Collect();

@@ -241,35 +241,33 @@ namespace F.Security.Cryptography
         public static int Validate(string xmlDoc)
         {
             Stream schemaStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(typeof(Cryptobject), "EncryptedTree.xsd");
-            XmlReader _xrVerif = null;
+            XmlReader xrVerif = null;
             try
             {
                 int cnt = 0;
-                XmlReaderSettings _xrsVerif = new XmlReaderSettings();
-                _xrsVerif.Schemas.Add(null, XmlReader.Create(schemaStream));
-                _xrsVerif.ValidationType = ValidationType.Schema;
-                _xrVerif = XmlReader.Create(xmlDoc, _xrsVerif);
+                XmlReaderSettings xrsVerif = new XmlReaderSettings();
+                xrsVerif.Schemas.Add(null, XmlReader.Create(schemaStream));
+                xrsVerif.ValidationType = ValidationType.Schema;
+                xrVerif = XmlReader.Create(xmlDoc, xrsVerif);
                 XmlDocument tmpDoc = new XmlDocument();
-                tmpDoc.Load(_xrVerif);
+                tmpDoc.Load(xrVerif);
 
-                int ElemCount = 0;
+                int elemCount = 0;
 
                 tmpDoc.Validate((sender, e) =>
                 {
                     if (e.Severity == XmlSeverityType.Error)
                         cnt++;
                 });
-                {
-                    if (cnt == 0)
-                        ElemCount = tmpDoc.SelectNodes("/EncryptedTree/File").Count;
-                }
+                if (cnt == 0)
+                    elemCount = tmpDoc.SelectNodes("/EncryptedTree/File").Count;
                 tmpDoc = null;
-                _xrVerif.Close();
+                xrVerif.Close();
 
                 if (cnt > 0)
                     return -1;
 
-                return ElemCount;
+                return elemCount;
             }
             catch
             {
@@ -277,8 +275,8 @@ namespace F.Security.Cryptography
             }
             finally
             {
-                if (_xrVerif != null)
-                    _xrVerif.Close();
+                if (xrVerif != null)
+                    xrVerif.Close();
                 if (schemaStream != null)
                     schemaStream.Close();
             }

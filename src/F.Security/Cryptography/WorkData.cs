@@ -29,8 +29,7 @@ namespace F.Security.Cryptography
         /// <summary>
         /// Cible de l'opération.
         /// </summary>
-        public IEnumerable<string>
-            Targets { get => _targets; set => _targets = value; }
+        public IEnumerable<string> Targets { get => _targets; set => _targets = value; }
 
         /// <summary>
         /// Destination de l'opération.
