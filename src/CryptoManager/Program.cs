@@ -146,7 +146,7 @@ namespace CryptoManager
                             if (!quiet) Console.WriteLine(Extension.GetResString("helpstr"));
                             return;
                         }
-                        crtPath = args[i].ToString();
+                        crtPath = args[i];
                         break;
                     case "-in":
                         if (wd.Targets != null)
@@ -258,7 +258,7 @@ namespace CryptoManager
                 DrawPercent(baseline + 1, 100, wd.Method == CryptoAction.Decrypt ? "Decrypt finished !" : "Encrypt finished !");
             }
 
-            Console.SetCursorPosition(0, baseline + 3);
+            Console.SetCursorPosition(0, line3);
         }
 
         #endregion
