@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    /// <summary> CryptoTask, le moteur des dépôts de la fenêtre (G2, G3) et de la ligne de commande. </summary>
+    /// <summary> CryptoTask, le moteur des dépôts de la fenêtre et de la ligne de commande. </summary>
     public class TaskTests : TempDirectory
     {
         static CryptoTask Run(CryptoAction method, OutputMode output, string destination, string target, bool cancel = false, Action<string> alert = null)
