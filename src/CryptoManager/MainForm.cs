@@ -342,29 +342,7 @@ namespace CryptoManager
 				this.ChangeTask(string.Empty);
 				this.Waiting();
 
-				if (log.Length > 0)
-				{
-					var filename = DateTime.Now.ToString("yyyyMMddHHmmss") + "_cm.log";
-
-					try
-					{
-						using (var sw = new StreamWriter(filename))
-						{
-							sw.Write(log.ToString());
-							sw.Flush();
-						}
-
-						MessageBox.Show(Extension.GetResString("logcreated") + filename);
-					}
-					catch (Exception ex)
-					{
-						MessageBox.Show(ex.Message, Extension.GetResString("err"));
-					}
-					finally
-					{
-						log.Clear();
-					}
-				}
+				SaveLog(log);
 
 				GC.Collect();
 			};
@@ -417,34 +395,39 @@ namespace CryptoManager
 					this.ChangeTask(string.Empty);
 					this.Waiting();
 
-					if (log.Length > 0)
-					{
-						var filename = DateTime.Now.ToString("yyyyMMddHHmmss") + "_cm.log";
-
-						try
-						{
-							using (var sw = new StreamWriter(filename))
-							{
-								sw.Write(log.ToString());
-								sw.Flush();
-							}
-
-							MessageBox.Show(Extension.GetResString("logcreated") + filename);
-						}
-						catch (Exception ex)
-						{
-							MessageBox.Show(ex.Message, Extension.GetResString("err"));
-						}
-						finally
-						{
-							log.Clear();
-						}
-					}
+					SaveLog(log);
 
 					GC.Collect();
 				};
 
 				ct.Start();
+			}
+		}
+
+		private static void SaveLog(StringBuilder log)
+		{
+			if (log.Length > 0)
+			{
+				var filename = DateTime.Now.ToString("yyyyMMddHHmmss") + "_cm.log";
+
+				try
+				{
+					using (var sw = new StreamWriter(filename))
+					{
+						sw.Write(log.ToString());
+						sw.Flush();
+					}
+
+					MessageBox.Show(Extension.GetResString("logcreated") + filename);
+				}
+				catch (Exception ex)
+				{
+					MessageBox.Show(ex.Message, Extension.GetResString("err"));
+				}
+				finally
+				{
+					log.Clear();
+				}
 			}
 		}
 

@@ -709,11 +709,12 @@ namespace F.Security.Cryptography
 			}
 
 			string dataFile = Path.Combine(dirBase, TABLE_FILE + FILE_EXT);
-			if (Directory.GetFiles(dirBase, "*" + FILE_EXT, SearchOption.AllDirectories).Length == 0)
+			string[] cryptedFiles = Directory.GetFiles(dirBase, "*" + FILE_EXT, SearchOption.AllDirectories);
+			if (cryptedFiles.Length == 0)
 				return true;
 			try
 			{
-				_co.CheckPassword(Directory.GetFiles(dirBase, "*" + FILE_EXT, SearchOption.AllDirectories)[0]);
+				_co.CheckPassword(cryptedFiles[0]);
 			}
 			catch (PwdException ex)
 			{
@@ -730,7 +731,7 @@ namespace F.Security.Cryptography
 				return false;
 			}
 			ChangerAction("actdecrypt".GetResString());
-			Parallel.ForEach(Directory.GetFiles(dirBase, "*" + FILE_EXT, SearchOption.AllDirectories), (fichier, state, cnt) =>
+			Parallel.ForEach(cryptedFiles, (fichier, state, cnt) =>
 			{
 				if (string.Equals(fichier, dataFile, StringComparison.CurrentCultureIgnoreCase))
 					return;

@@ -262,7 +262,6 @@ namespace F.Security.Cryptography
                 if (cnt == 0)
                     elemCount = tmpDoc.SelectNodes("/EncryptedTree/File").Count;
                 tmpDoc = null;
-                xrVerif.Close();
 
                 if (cnt > 0)
                     return -1;
